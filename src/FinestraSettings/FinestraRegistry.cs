@@ -1,0 +1,40 @@
+using System;
+using Microsoft.Win32;
+
+namespace FinestraSettings
+{
+    /// <summary>
+    /// Reads string values under HKEY_LOCAL_MACHINE.
+    /// </summary>
+    class FinestraRegistry
+    {
+        public string getFinestraRegEntry(string pStr)
+        {
+            return getFinestraRegEntry(pStr,@"SOFTWARE\LandeLio");
+        }
+
+        /// <summary>
+        /// Returns an empty string when the key or value is missing; other value types are
+        /// converted with ToString.
+        /// </summary>
+        public string getFinestraRegEntry(string pStr, string pKey)
+        {
+            RegistryKey rkey;
+            string mykey = @pKey;
+            rkey = Registry.LocalMachine.OpenSubKey(mykey);
+
+            try
+            {
+                if (rkey != null)
+                {
+                    return rkey.GetValue(@pStr, "").ToString();
+                }
+                else return "";
+            }
+            catch (Exception ex)
+            {
+                throw;
+            }
+        }
+    }
+}
