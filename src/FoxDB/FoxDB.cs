@@ -180,5 +180,28 @@ namespace FoxDB
                 throw;
             }
         }
+
+        /// <summary>
+        /// Shows each OLE DB error that the exception carries; any other exception shows its message.
+        /// </summary>
+        private void DisplayOleDbErrorCollection(Exception ex)
+        {
+            OleDbException oleEx = ex as OleDbException;
+            if (oleEx == null)
+            {
+                MessageBox.Show(ex.Message);
+                return;
+            }
+            StringBuilder errorMessages = new StringBuilder();
+            for (int i = 0; i < oleEx.Errors.Count; i++)
+            {
+                errorMessages.AppendLine("Index #" + i);
+                errorMessages.AppendLine("Message: " + oleEx.Errors[i].Message);
+                errorMessages.AppendLine("Native: " + oleEx.Errors[i].NativeError);
+                errorMessages.AppendLine("Source: " + oleEx.Errors[i].Source);
+                errorMessages.AppendLine("SQL: " + oleEx.Errors[i].SQLState);
+            }
+            MessageBox.Show(errorMessages.ToString());
+        }
     }
 }
