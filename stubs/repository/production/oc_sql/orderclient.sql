@@ -1,0 +1,1 @@
+-- Sample OrderClient payload file served by the stand-in update site.

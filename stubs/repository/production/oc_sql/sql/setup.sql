@@ -1,0 +1,1 @@
+-- Sample OrderClient payload file in a sub folder, served by the stand-in update site.

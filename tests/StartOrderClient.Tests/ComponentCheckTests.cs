@@ -1,0 +1,216 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+namespace StartOrderClient.Tests
+{
+    /// <summary>
+    /// Runs the component check as Program does, on stations laid out by stubs/station, against one
+    /// stand-in site for the whole test run (the program's proxy is fixed at its first request).
+    /// </summary>
+    public class Station : IDisposable
+    {
+        static readonly string BaseDir = AppDomain.CurrentDomain.BaseDirectory;
+        static readonly string Stubs = Path.GetFullPath(Path.Combine(BaseDir, "../../../../../stubs"));
+        public readonly string Channel;
+        public readonly List<string> SiteOutput = new List<string>();
+        private readonly Process site = new Process();
+        // Mono's Windows Forms posts every thread's background work events to the first thread
+        // that made a control, so all runs share one STA thread with a message loop.
+        private Control ui;
+
+        public Station()
+        {
+            string first = LayOut();
+            Channel = Path.Combine(first, "site/pub/_resources/startorderclient-1.0/production");
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            site.StartInfo = new ProcessStartInfo(Path.Combine(BaseDir, "Site.exe"), "\"" + first + "/site\" " + port)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            site.OutputDataReceived += (s, e) => { lock (SiteOutput) { SiteOutput.Add(e.Data); } };
+            site.Start();
+            site.BeginOutputReadLine();
+            Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + port + "/");
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(first, "bin") + ":" + Path.Combine(Stubs, "windows") + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "startorderclient-tests-registry"));
+            Assert.True(WaitFor(() => SiteOutput.Count > 0, 30), "the stand-in site did not start");
+            Thread loop = new Thread(() =>
+            {
+                Control control = new Control();
+                control.CreateControl();
+                ui = control;
+                Application.Run();
+            });
+            loop.IsBackground = true;
+            loop.SetApartmentState(ApartmentState.STA);
+            loop.Start();
+            Assert.True(WaitFor(() => ui != null, 30), "the message loop did not start");
+        }
+
+        public void Dispose()
+        {
+            site.Kill();
+        }
+
+        static string LayOut()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Process station = Process.Start(new ProcessStartInfo("bash", string.Join(" ", new[] {
+                Path.Combine(Stubs, "station"), dir, typeof(Start_OC_OCI).Assembly.Location, Path.Combine(BaseDir, "PosProgram.exe") }))
+            { UseShellExecute = false });
+            station.WaitForExit();
+            Assert.Equal(0, station.ExitCode);
+            return dir;
+        }
+
+        public static bool WaitFor(Func<bool> condition, int seconds)
+        {
+            for (int i = 0; i < seconds * 10 && !condition(); i++)
+            {
+                Thread.Sleep(100);
+            }
+            return condition();
+        }
+
+        /// <summary>
+        /// Lays out a new station, lets the test change it, runs the form until it closes itself
+        /// and returns the station's folder; what the stand-in programs did is in its stub.log.
+        /// </summary>
+        public string Run(string rlogHost, Action<string> prepare, out string title)
+        {
+            string dir = LayOut();
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\LandeLio"))
+            {
+                key.SetValue("POSLOCALPATH", Path.Combine(dir, "pos/local"));
+                key.SetValue("POSDATAPATH", Path.Combine(dir, "pos/data"));
+                key.SetValue("RLOGHOST", rlogHost);
+            }
+            prepare(dir);
+            Environment.SetEnvironmentVariable("STUB_LOG", Path.Combine(dir, "stub.log"));
+            string oldDir = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(dir);
+            ManualResetEvent closed = new ManualResetEvent(false);
+            string text = null;
+            ui.BeginInvoke((Action)(() =>
+            {
+                Start_OC_OCI form = new Start_OC_OCI();
+                form.FormClosed += (s, e) => { text = form.Text; closed.Set(); };
+                form.Show();
+            }));
+            bool done = closed.WaitOne(TimeSpan.FromMinutes(2));
+            Directory.SetCurrentDirectory(oldDir);
+            Assert.True(done, "the window did not close itself");
+            title = text;
+            return dir;
+        }
+
+        public static string StubLog(string dir)
+        {
+            string log = Path.Combine(dir, "stub.log");
+            return File.Exists(log) ? File.ReadAllText(log) : "";
+        }
+    }
+
+    public class ComponentCheckTests : IClassFixture<Station>
+    {
+        private readonly Station station;
+
+        public ComponentCheckTests(Station station)
+        {
+            this.station = station;
+        }
+
+        [Fact]
+        public void GoodInputRunsEveryStepAndCloses()
+        {
+            string title;
+            string dir = station.Run("STORE-GOOD", d => { }, out title);
+            string pos = Path.Combine(dir, "pos");
+
+            Assert.Equal("POS OrderClient Component Check - v1.0.0", title);
+            foreach (string payload in new[] { "oci", "oc_sql" })
+            {
+                string local = Path.Combine(pos, payload == "oci" ? "OrderClientIntegration" : "OrderClient");
+                string remote = Path.Combine(station.Channel, payload);
+                foreach (string file in Directory.GetFiles(remote, "*", SearchOption.AllDirectories).Where(f => !f.EndsWith(".Config")))
+                {
+                    Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(local + file.Substring(remote.Length)));
+                }
+            }
+            byte[] self = File.ReadAllBytes(Path.Combine(station.Channel, "StartOrderClient.exe"));
+            Assert.Equal(self, File.ReadAllBytes(Path.Combine(pos, "startOrderClient.exe")));
+            Assert.Equal(self, File.ReadAllBytes(Path.Combine(pos, "OrderClient.exe")));
+            Assert.True(File.Exists(Path.Combine(pos, "OrderClient/Prerequisites/VFP9-7423.msi")));
+            Assert.True(File.Exists(Path.Combine(pos, "OrderClient/Prerequisites/SoapToolkit3.msi")));
+            Assert.True(File.Exists(Path.Combine(dir, "c:/mpos/ViewInPOS.exe")));
+
+            string config = File.ReadAllText(Path.Combine(pos, "OrderClientIntegration/OCInterface.exe.Config"));
+            Assert.Contains("key=\"xmldir\" value=\"" + Path.Combine(pos, "OrderClient") + "\\xml\"", config);
+            Assert.Matches("key=\"mphost\" value=\"\\d+\\.\\d+\\.\\d+\\.30\"", config);
+
+            Assert.True(Station.WaitFor(() => Station.StubLog(dir).Contains("SmartPaperWin.exe"), 20), Station.StubLog(dir));
+            string log = Station.StubLog(dir);
+            Assert.Contains("msiexec /i " + Path.Combine(pos, "OrderClient/Prerequisites") + "\\VFP9-7423.msi /passive", log);
+            Assert.Contains("msiexec /i " + Path.Combine(pos, "OrderClient/Prerequisites") + "\\SoapToolkit3.msi /passive", log);
+            Assert.Contains("RemoveUnneededHostEntries.exe", log);
+            Assert.Contains("regsvr32 /s " + Path.Combine(pos, "OrderClientIntegration") + "\\finestradata.dll", log);
+            Assert.Contains("OCInterface.exe  (in " + Path.Combine(pos, "OrderClientIntegration") + ")", log);
+            Assert.Contains("SmartPaperWin.exe  (in " + Path.Combine(dir, "C:/SmartPaperWinApp/Debug") + ")", log);
+        }
+
+        [Fact]
+        public void ChangedFilesAreReplacedWhereTheSiteOverwritesAndKeptWhereNot()
+        {
+            string title;
+            string dir = station.Run("STORE-CHANGED", d =>
+            {
+                string oci = Path.Combine(d, "pos/OrderClientIntegration");
+                Directory.CreateDirectory(oci);
+                File.WriteAllText(Path.Combine(oci, "OCInterface.exe"), "old build");
+                File.WriteAllText(Path.Combine(oci, "OCInterface.exe.Config"),
+                    File.ReadAllText(Path.Combine(station.Channel, "oci/OCInterface.exe.Config")).Replace("Finestra", "MP"));
+            }, out title);
+            string local = Path.Combine(dir, "pos/OrderClientIntegration");
+
+            Assert.Equal(File.ReadAllBytes(Path.Combine(station.Channel, "oci/OCInterface.exe")), File.ReadAllBytes(Path.Combine(local, "OCInterface.exe")));
+            Assert.Contains("key=\"posname\" value=\"MP\"", File.ReadAllText(Path.Combine(local, "OCInterface.exe.Config")));
+        }
+
+        [Fact]
+        public void NoOcUpdateLeavesThePayloadAlone()
+        {
+            string title;
+            string dir = station.Run("STORE-NOUPDATE", d =>
+            {
+                File.WriteAllText(Path.Combine(d, "pos/no-oc-update.txt"), "");
+                // Without the payload the station needs its own copies of the programs the check starts.
+                string oci = Path.Combine(d, "pos/OrderClientIntegration");
+                Directory.CreateDirectory(oci);
+                foreach (string name in new[] { "OCInterface.exe", "RemoveUnneededHostEntries.exe" })
+                {
+                    File.Copy(Path.Combine(station.Channel, "oci", name), Path.Combine(oci, name));
+                }
+                Directory.CreateDirectory(Path.Combine(d, "pos/OrderClient"));
+                File.WriteAllText(Path.Combine(d, "pos/OrderClient/orderclient.sql"), "old payload");
+            }, out title);
+            string pos = Path.Combine(dir, "pos");
+
+            Assert.Equal(2, Directory.GetFiles(Path.Combine(pos, "OrderClientIntegration")).Length);
+            Assert.Equal(new[] { Path.Combine(pos, "OrderClient/orderclient.sql") }, Directory.GetFiles(Path.Combine(pos, "OrderClient"), "*", SearchOption.AllDirectories));
+            Assert.Equal("old payload", File.ReadAllText(Path.Combine(pos, "OrderClient/orderclient.sql")));
+        }
+    }
+}
