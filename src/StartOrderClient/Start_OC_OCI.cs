@@ -929,7 +929,7 @@ namespace StartOrderClient
         {
             rlog_counter += 1;
             string now = System.DateTime.Now.Hour.ToString() + ":" + System.DateTime.Now.Minute.ToString().PadLeft(2, '0') + ":" + System.DateTime.Now.Second.ToString().PadLeft(2, '0');
-            myRlog.putAsync(strRlogHost, "startOrderClient (.net) 1.0", "LogMessage", Environment.MachineName + " (" + rlog_counter.ToString() + ") " + now + " " + p);
+            myRlog.putAsync(strRlogHost, "startOrderClient (.net) 1.0", "LogMessage", Environment.MachineName + " (" + rlog_counter.ToString() + ") " + now + " " + p, rlog_counter);
         }
 
         private void DownloadFile(string strUnc, string strDestination)

@@ -172,6 +172,31 @@ namespace StartOrderClient.Tests
         }
 
         [Fact]
+        public void EveryRlogLineReachesTheLogService()
+        {
+            string title;
+            station.Run("STORE-RLOG", d => { }, out title);
+            string prefix = "rlog: store=STORE-RLOG process=startOrderClient (.net) 1.0 action=LogMessage msg=" + Environment.MachineName + " (";
+            Func<int[]> counters = () =>
+            {
+                lock (station.SiteOutput)
+                {
+                    return station.SiteOutput.Where(l => l != null && l.StartsWith(prefix))
+                        .Select(l => int.Parse(l.Substring(prefix.Length, l.IndexOf(')', prefix.Length) - prefix.Length))).OrderBy(n => n).ToArray();
+                }
+            };
+            // Lines may arrive a moment after the window has closed.
+            int seen = -1;
+            while (Station.WaitFor(() => counters().Length != seen, 3))
+            {
+                seen = counters().Length;
+            }
+
+            Assert.True(seen >= 6, string.Join(",", counters()));
+            Assert.Equal(Enumerable.Range(1, seen), counters());
+        }
+
+        [Fact]
         public void ChangedFilesAreReplacedWhereTheSiteOverwritesAndKeptWhereNot()
         {
             string title;
