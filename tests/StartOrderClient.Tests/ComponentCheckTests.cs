@@ -215,6 +215,29 @@ namespace StartOrderClient.Tests
         }
 
         [Fact]
+        public void AlphaOcTxtSelectsTheAlphaChannelWithAWarning()
+        {
+            string alpha = Path.Combine(Path.GetDirectoryName(station.Channel), "alpha");
+            Process.Start("cp", "-r \"" + station.Channel + "\" \"" + alpha + "\"").WaitForExit();
+            File.WriteAllText(Path.Combine(alpha, "oc_sql/orderclient.sql"), "alpha payload");
+            string warning = null;
+            Thread answer = new Thread(() =>
+            {
+                Form box = null;
+                Station.WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text.StartsWith("Warning"))) != null, 60);
+                warning = box.Text;
+                box.Invoke((Action)box.Close);
+            });
+            answer.IsBackground = true;
+            answer.Start();
+            string title;
+            string dir = station.Run("STORE-ALPHA", d => File.WriteAllText(Path.Combine(d, "pos/alpha-oc.txt"), ""), out title);
+
+            Assert.Equal("Warning This is Alpha Software", warning);
+            Assert.Equal("alpha payload", File.ReadAllText(Path.Combine(dir, "pos/OrderClient/orderclient.sql")));
+        }
+
+        [Fact]
         public void NoOcUpdateLeavesThePayloadAlone()
         {
             string title;
