@@ -30,6 +30,7 @@ namespace StartOrderClient
         private int rlog_counter;
         private bool newInstallation;
         private bool boolDownloadActive;
+        private AsyncCompletedEventArgs downloadCompleted;
         private bool boolFinestraDataDLLChanged;
 
         private string dllVersion = "";
@@ -942,16 +943,21 @@ namespace StartOrderClient
         {
             bwMainTaskLoop.ReportProgress(-10, "Downloading " + strUnc.Substring(strUnc.LastIndexOf("/")+1, strUnc.Length - strUnc.LastIndexOf("/")-1));
             boolDownloadActive = true;
+            downloadCompleted = null;
             WebClient client = new WebClient();
             client.DownloadFileCompleted += BD_Completed;
             client.DownloadProgressChanged += BD_ProgressChanged;
             client.DownloadFileAsync(new Uri(strUnc), strDestination);
-            while (client.IsBusy)
+            while (client.IsBusy || downloadCompleted == null)
             {
                 System.Threading.Thread.Sleep(10);
                 Application.DoEvents();
             }
             boolDownloadActive = false;
+            if (downloadCompleted.Error != null)
+            {
+                throw downloadCompleted.Error;
+            }
         }
 
         private void BD_ProgressChanged(object sender, DownloadProgressChangedEventArgs e)
@@ -974,6 +980,7 @@ namespace StartOrderClient
 
         private void BD_Completed(object sender, AsyncCompletedEventArgs e)
         {
+            downloadCompleted = e;
             bwMainTaskLoop.ReportProgress(0, "downloadprogress");
         }
 

@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -117,6 +119,34 @@ namespace StartOrderClient.Tests
             return dir;
         }
 
+        /// <summary>
+        /// Copies the production channel on the site to the named channel and returns its folder.
+        /// </summary>
+        public string CopyChannel(string name)
+        {
+            string channel = Path.Combine(Path.GetDirectoryName(Channel), name);
+            Process.Start("cp", "-r \"" + Channel + "\" \"" + channel + "\"").WaitForExit();
+            return channel;
+        }
+
+        /// <summary>
+        /// Closes the next warning box that a run shows; the function returns its title.
+        /// </summary>
+        public static Func<string> CloseWarningBox()
+        {
+            string warning = null;
+            Thread answer = new Thread(() =>
+            {
+                Form box = null;
+                WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text.StartsWith("Warning"))) != null, 60);
+                warning = box.Text;
+                box.Invoke((Action)box.Close);
+            });
+            answer.IsBackground = true;
+            answer.Start();
+            return () => warning;
+        }
+
         public static string StubLog(string dir)
         {
             string log = Path.Combine(dir, "stub.log");
@@ -217,24 +247,48 @@ namespace StartOrderClient.Tests
         [Fact]
         public void AlphaOcTxtSelectsTheAlphaChannelWithAWarning()
         {
-            string alpha = Path.Combine(Path.GetDirectoryName(station.Channel), "alpha");
-            Process.Start("cp", "-r \"" + station.Channel + "\" \"" + alpha + "\"").WaitForExit();
+            string alpha = station.CopyChannel("alpha");
             File.WriteAllText(Path.Combine(alpha, "oc_sql/orderclient.sql"), "alpha payload");
-            string warning = null;
-            Thread answer = new Thread(() =>
-            {
-                Form box = null;
-                Station.WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text.StartsWith("Warning"))) != null, 60);
-                warning = box.Text;
-                box.Invoke((Action)box.Close);
-            });
-            answer.IsBackground = true;
-            answer.Start();
+            Func<string> warning = Station.CloseWarningBox();
             string title;
             string dir = station.Run("STORE-ALPHA", d => File.WriteAllText(Path.Combine(d, "pos/alpha-oc.txt"), ""), out title);
 
-            Assert.Equal("Warning This is Alpha Software", warning);
+            Assert.Equal("Warning This is Alpha Software", warning());
             Assert.Equal("alpha payload", File.ReadAllText(Path.Combine(dir, "pos/OrderClient/orderclient.sql")));
+        }
+
+        [Fact]
+        public void AFailedDownloadOfTheSelfUpdateIsLoggedAndInstallsNothing()
+        {
+            // The beta channel lists the md5 of a build that the site does not hold.
+            string beta = station.CopyChannel("beta");
+            File.Delete(Path.Combine(beta, "StartOrderClient.exe"));
+            string md5;
+            using (MD5 hasher = MD5.Create())
+            {
+                md5 = BitConverter.ToString(hasher.ComputeHash(Encoding.ASCII.GetBytes("local copy"))).Replace("-", "").ToLower();
+            }
+            File.WriteAllText(Path.Combine(beta, "StartOrderClient.exe.md5"), md5);
+            string self = typeof(Start_OC_OCI).Assembly.Location;
+            byte[] build = File.ReadAllBytes(self);
+            Station.CloseWarningBox();
+            string title;
+            string dir = station.Run("STORE-404", d =>
+            {
+                File.WriteAllText(Path.Combine(d, "pos/beta-oc.txt"), "");
+                File.WriteAllText(Path.Combine(d, "pos/startOrderClient.exe"), "local copy");
+                File.WriteAllText(Path.Combine(d, "pos/OrderClient.exe"), "server copy");
+            }, out title);
+
+            Assert.Equal(build, File.ReadAllBytes(self));
+            Assert.Equal("local copy", File.ReadAllText(Path.Combine(dir, "pos/startOrderClient.exe")));
+            Assert.True(Station.WaitFor(() =>
+            {
+                lock (station.SiteOutput)
+                {
+                    return station.SiteOutput.Any(l => l != null && l.StartsWith("rlog: store=STORE-404 ") && l.Contains("Error replacing Server Copy: ") && l.Contains("404"));
+                }
+            }, 10));
         }
 
         [Fact]
