@@ -106,18 +106,19 @@ namespace FoxDB
         public string getLocalSetting(string key_name)
         {
             string value = "";
+            OleDbDataReader OleReader = null;
+            bool boolNoRow = false;
             try {
                 OleDbCommand com = new OleDbCommand("SELECT * FROM setup where upper(key_name) = upper(?)", this.OleConnection);
                 com.Parameters.AddWithValue("key_name", key_name ?? "");
-                OleDbDataReader OleReader = com.ExecuteReader();
-                OleReader.Read();
+                OleReader = com.ExecuteReader();
+                boolNoRow = !OleReader.Read();
                 value = OleReader.GetString(1).Trim();
-                OleReader.Close();
                 return value;
             }catch(Exception ex) {
-                // A missing key is recognised by the provider's exact message text. Then
-                // "windowstatus" defaults to "1" and every other key to "0".
-                if (ex.Message == "No data exists for the row/column.")
+                // A missing key leaves no row to read; then "windowstatus" defaults to "1" and
+                // every other key to "0".
+                if (boolNoRow)
                 {
                     if (key_name == "windowstatus")
                     {
@@ -132,13 +133,18 @@ namespace FoxDB
                 {
                     throw new Exception("Could not read a value for key " + key_name + System.Environment.NewLine + ex.Message);
                 }
+            } finally {
+                if (OleReader != null)
+                {
+                    OleReader.Close();
+                }
             }
         }
 
         public bool is64BitHost()
         {
             bool is64Bit = false;
-            if (Environment.GetEnvironmentVariable("ProgramFiles(x86)") == "")
+            if (!String.IsNullOrEmpty(Environment.GetEnvironmentVariable("ProgramFiles(x86)")))
             {
                 is64Bit = true;
             }
@@ -154,10 +160,14 @@ namespace FoxDB
             OleDbCommand cmd = new OleDbCommand("SET DELETED OFF; SELECT key_name FROM setup WHERE upper(key_name) = upper(?)", this.OleConnection);
             cmd.Parameters.AddWithValue("key_name", key_name ?? "");
             try {
-                if(cmd.ExecuteReader().HasRows) {
+                OleDbDataReader reader = cmd.ExecuteReader();
+                bool boolKeyExists = reader.HasRows;
+                reader.Close();
+                if(boolKeyExists) {
                     try {
                         try {
-                        cmd = new OleDbCommand("RECALL ALL IN setup", this.OleConnection);
+                        cmd = new OleDbCommand("RECALL ALL FOR upper(key_name) = upper(?) IN setup", this.OleConnection);
+                        cmd.Parameters.AddWithValue("key_name", key_name ?? "");
                         cmd.ExecuteNonQuery();
                         } catch(Exception ex) {
                             DisplayOleDbErrorCollection(ex);
@@ -165,15 +175,15 @@ namespace FoxDB
                         }
 
 				    } finally {
-                        cmd = new OleDbCommand(@"INSERT INTO setup VALUES (?, ?)", this.OleConnection);
-                        cmd.Parameters.AddWithValue("key_name", key_name ?? "");
+                        cmd = new OleDbCommand(@"UPDATE setup SET `VALUE` = ? WHERE upper(key_name) = upper(?)", this.OleConnection);
                         cmd.Parameters.AddWithValue("value", value ?? "");
+                        cmd.Parameters.AddWithValue("key_name", key_name ?? "");
                         cmd.ExecuteNonQuery();
 				    }
 			    } else {
-                    cmd = new OleDbCommand(@"UPDATE setup SET `VALUE` = ? WHERE upper(key_name) = upper(?)", this.OleConnection);
-                    cmd.Parameters.AddWithValue("value", value ?? "");
+                    cmd = new OleDbCommand(@"INSERT INTO setup VALUES (?, ?)", this.OleConnection);
                     cmd.Parameters.AddWithValue("key_name", key_name ?? "");
+                    cmd.Parameters.AddWithValue("value", value ?? "");
 				    cmd.ExecuteNonQuery();
 			    }
             } catch (Exception ex) {
