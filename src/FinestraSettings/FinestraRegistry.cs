@@ -35,6 +35,13 @@ namespace FinestraSettings
             {
                 throw;
             }
+            finally
+            {
+                if (rkey != null)
+                {
+                    rkey.Close();
+                }
+            }
         }
     }
 }
