@@ -26,6 +26,7 @@ namespace StartOrderClient
         private string strPosDataPathRoot = "";
 
         private bool boolDontReplacePayload;
+        private bool boolRestarting;
 
         private int rlog_counter;
         private bool newInstallation;
@@ -189,6 +190,10 @@ namespace StartOrderClient
                         CheckForUpdate();
                     else
                         MessageBox.Show("Updates Disabled");
+                    if (boolRestarting)
+                    {
+                        return;
+                    }
                 }
                 catch (Exception ex) { Rlog("Checking for newer version: " + ex.Message); }
                 //Status
@@ -871,6 +876,7 @@ namespace StartOrderClient
                                     System.IO.File.Copy(baseName, currentRunningStartOrderClientExe, true);
                                     Rlog("This application has been updated and must restart");
                                     Process.Start(currentRunningStartOrderClientExe);
+                                    boolRestarting = true;
                                     Application.Exit();
                                 }
                                 else
