@@ -244,25 +244,25 @@ namespace StartOrderClient
                 check_OCI_Config();
 
                 //Remove Entries in the Host file
-                HostMaint.HostUtils p = new HostMaint.HostUtils();
+                HostMaint.HostUtils hostUtils = new HostMaint.HostUtils();
                 bool boolMustRemoveHostEntries = false;
-                if (p.checkExistanceInHostfile("psservicehost.orders.example"))
+                if (hostUtils.checkExistanceInHostfile("psservicehost.orders.example"))
                 {
                     boolMustRemoveHostEntries = true;
                 }
-                if (p.checkExistanceInHostfile("psquery.orders.example"))
+                if (hostUtils.checkExistanceInHostfile("psquery.orders.example"))
                 {
                     boolMustRemoveHostEntries = true;
                 }
-                if (p.checkExistanceInHostfile("psquery.hub.example"))
+                if (hostUtils.checkExistanceInHostfile("psquery.hub.example"))
                 {
                     boolMustRemoveHostEntries = true;
                 }
-                if (p.checkExistanceInHostfile("wsdl.orders.example"))
+                if (hostUtils.checkExistanceInHostfile("wsdl.orders.example"))
                 {
                     boolMustRemoveHostEntries = true;
                 }
-                if (p.checkExistanceInHostfile("smarthub.hub.example"))
+                if (hostUtils.checkExistanceInHostfile("smarthub.hub.example"))
                 {
                     boolMustRemoveHostEntries = true;
                 }
@@ -343,9 +343,9 @@ namespace StartOrderClient
                     }
                     catch (Exception ex6)
                     {
-                        string x = "Could not start OrderClient POS Integration." + Environment.NewLine + ex6.Message;
-                        MessageBox.Show(x, "WARNING", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-                        Rlog("Starting OCI: " + x);
+                        string strMessage = "Could not start OrderClient POS Integration." + Environment.NewLine + ex6.Message;
+                        MessageBox.Show(strMessage, "WARNING", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                        Rlog("Starting OCI: " + strMessage);
                     }
                 }
 
@@ -371,9 +371,9 @@ namespace StartOrderClient
                 }
                 catch (Exception ex2)
                 {
-                    string x = "Could not start OrderClient" + Environment.NewLine + ex2.Message;
-                    MessageBox.Show(x, "WARNING", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-                    Rlog("Starting OC: " + x);
+                    string strMessage = "Could not start OrderClient" + Environment.NewLine + ex2.Message;
+                    MessageBox.Show(strMessage, "WARNING", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                    Rlog("Starting OC: " + strMessage);
                 }
 
                 //Status
@@ -483,7 +483,6 @@ namespace StartOrderClient
 
         private void bwMainTaskLoop_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            int pv = progressBar1.Value;
             if ((string)e.UserState == "downloadprogress")
             {
                 if (e.ProgressPercentage != 0)
@@ -532,39 +531,38 @@ namespace StartOrderClient
 
         private bool testComObjectProgIdExists(string strProgID)
         {
-            bool getTypeExistriene = false;
+            bool boolTypeExists = false;
             try
             {
                 string typeCheck = Type.GetTypeFromProgID(strProgID).ToString();
-                getTypeExistriene = true;
+                boolTypeExists = true;
             }
             catch (Exception ex)
             {
-                String x = ex.GetType().ToString() + ex.Message + Environment.NewLine + "An Error occurred while testing for the existence of: " + strProgID + Environment.NewLine + "Is " + strProgID + " already Installed?";
-                Rlog(x);
+                String strMessage = ex.GetType().ToString() + ex.Message + Environment.NewLine + "An Error occurred while testing for the existence of: " + strProgID + Environment.NewLine + "Is " + strProgID + " already Installed?";
+                Rlog(strMessage);
             }
-            return getTypeExistriene;
+            return boolTypeExists;
         }
 
         private void registerComObject(string strDllFullName)
         {
-            bool getTypeExistriene = false;
+            bool boolTypeExists = false;
             try
             {
                 Type objType = Type.GetTypeFromProgID("finestradata.FinestraData");
-                dynamic ideaorderType = Activator.CreateInstance(objType);
-                dllVersion = ideaorderType.getversion();
+                dynamic objFinestraData = Activator.CreateInstance(objType);
+                dllVersion = objFinestraData.getversion();
                 Rlog("Found FinestraData Dll Version: " + dllVersion);
-                getTypeExistriene = true;
+                boolTypeExists = true;
             }
             catch { }
 
-            if ((getTypeExistriene == false) | (boolFinestraDataDLLChanged == true))
+            if ((boolTypeExists == false) | (boolFinestraDataDLLChanged == true))
             {
                 try
                 {
-                    string args = "";
-                    args = " /s  \"" + strDllFullName + "\"";
+                    string args = " /s  \"" + strDllFullName + "\"";
                     Process proc_regsvr32 = new Process();
                     proc_regsvr32.StartInfo.FileName = "regsvr32.exe";
                     proc_regsvr32.StartInfo.Arguments = args;
@@ -737,7 +735,7 @@ namespace StartOrderClient
             try
             {
                 //Current Version
-                string currentRunningStartOrderClientExe = System.Reflection.Assembly.GetExecutingAssembly().Location.ToString();
+                string currentRunningStartOrderClientExe = System.Reflection.Assembly.GetExecutingAssembly().Location;
                 string localStartOrderClient = strPosLocalPathRoot + "\\startOrderClient.exe";
                 string serverStartOrderClient = strPosDataPathRoot + "\\OrderClient.exe";
                 remoteName = "StartOrderClient.exe";
@@ -932,11 +930,11 @@ namespace StartOrderClient
             bwMainTaskLoop.ReportProgress(0, "downloadprogress");
         }
 
-        private void Rlog(string p)
+        private void Rlog(string strMessage)
         {
             rlog_counter += 1;
             string now = System.DateTime.Now.Hour.ToString() + ":" + System.DateTime.Now.Minute.ToString().PadLeft(2, '0') + ":" + System.DateTime.Now.Second.ToString().PadLeft(2, '0');
-            myRlog.putAsync(strRlogHost, "startOrderClient (.net) 1.0", "LogMessage", Environment.MachineName + " (" + rlog_counter.ToString() + ") " + now + " " + p, rlog_counter);
+            myRlog.putAsync(strRlogHost, "startOrderClient (.net) 1.0", "LogMessage", Environment.MachineName + " (" + rlog_counter.ToString() + ") " + now + " " + strMessage, rlog_counter);
         }
 
         private void DownloadFile(string strUnc, string strDestination)
@@ -970,12 +968,12 @@ namespace StartOrderClient
         {
             try
             {
-                int strPer = e.ProgressPercentage - 1;
-                if (strPer < 0)
+                int intPercent = e.ProgressPercentage - 1;
+                if (intPercent < 0)
                 {
-                    strPer = 0;
+                    intPercent = 0;
                 }
-                bwMainTaskLoop.ReportProgress(strPer, "downloadprogress");
+                bwMainTaskLoop.ReportProgress(intPercent, "downloadprogress");
                 bwMainTaskLoop.ReportProgress(e.ProgressPercentage, "downloadprogress");
             }
             catch (Exception ex)
