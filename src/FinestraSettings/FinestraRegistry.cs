@@ -8,26 +8,25 @@ namespace FinestraSettings
     /// </summary>
     class FinestraRegistry
     {
-        public string getFinestraRegEntry(string pStr)
+        public string getFinestraRegEntry(string pName)
         {
-            return getFinestraRegEntry(pStr,@"SOFTWARE\LandeLio");
+            return getFinestraRegEntry(pName,@"SOFTWARE\LandeLio");
         }
 
         /// <summary>
         /// Returns an empty string when the key or value is missing; other value types are
         /// converted with ToString.
         /// </summary>
-        public string getFinestraRegEntry(string pStr, string pKey)
+        public string getFinestraRegEntry(string pName, string pKey)
         {
             RegistryKey rkey;
-            string mykey = @pKey;
-            rkey = Registry.LocalMachine.OpenSubKey(mykey);
+            rkey = Registry.LocalMachine.OpenSubKey(pKey);
 
             try
             {
                 if (rkey != null)
                 {
-                    return rkey.GetValue(@pStr, "").ToString();
+                    return rkey.GetValue(pName, "").ToString();
                 }
                 else return "";
             }
