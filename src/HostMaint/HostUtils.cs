@@ -81,7 +81,7 @@ namespace HostMaint
                 System.IO.StreamWriter DestinationFile = new System.IO.StreamWriter(strFileName);
 
                 string str = "";
-                bool strFound = false;
+                bool boolFound = false;
 
                 do
                 {
@@ -106,7 +106,7 @@ namespace HostMaint
                                                 str += " ";
                                             }
                                         }
-                                        strFound = true;
+                                        boolFound = true;
                                         // One match is enough for a line, but later matching lines
                                         // are also rewritten.
                                         break;
@@ -121,7 +121,7 @@ namespace HostMaint
                     }
                 } while (SourceFile.Peek() != -1);
                 // The entry is appended only if no line anywhere matched.
-                if (!strFound)
+                if (!boolFound)
                 {
                     DestinationFile.WriteLine(newIP + "\t" + searchForHostName);
                 }
